@@ -231,6 +231,7 @@ namespace utilities_csharp.COMPort
 			{
 				return COMPort_Interface_Errors.COM_is_Closed;
 			}
+			serialport.DiscardOutBuffer();
 			return COMPort_Interface_Errors.OK;
 		}
 		public COMPort_Interface_Errors WriteBytes(byte[] toSend, int length, out int sent)
@@ -252,7 +253,7 @@ namespace utilities_csharp.COMPort
 						{
 							serialport.BaseStream.EndWrite(ar);
 						}
-						catch (System.IO.IOException)
+						catch (Exception)
 						{
                             // ignored
                         }
@@ -289,9 +290,9 @@ namespace utilities_csharp.COMPort
 								processRxBytesfunc(dataRead);
 							}
 						}
-						catch (System.IO.IOException)
+						catch (Exception)
 						{
-                            // ignored
+                            // ignored: Close ends the pending read, and serialport is then null or closed
                         }
 					}), null);
 				};

@@ -65,10 +65,10 @@ namespace utilities_csharp.LOG
 
         public void Copy2Clipboard()
         {
-            // A document that was never written to can still yield a non-empty string such as a
-            // bare line break, so this check does not prove the log holds entries.
+            // A document that was never written to still yields a bare line break, so a log of
+            // white space alone counts as empty.
             string fulltext = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd).Text;
-            if (fulltext != null && fulltext != String.Empty)
+            if (!String.IsNullOrWhiteSpace(fulltext))
             {
                 // A non-empty selection wins over the whole log; with nothing selected the full
                 // text is used.
@@ -84,7 +84,7 @@ namespace utilities_csharp.LOG
         public void Save2File()
         {
             string fulltext = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd).Text;
-            if (fulltext != null && fulltext != String.Empty)
+            if (!String.IsNullOrWhiteSpace(fulltext))
             {
                 string seltext = ((TextRange)richTextBox.Selection).Text;
                 if (seltext != String.Empty)
@@ -103,7 +103,7 @@ namespace utilities_csharp.LOG
         }
 
         /// <summary>
-        /// max_lines is stored here but no shown code trims the document by it.
+        /// printText keeps at most max_lines lines, dropping the oldest.
         /// </summary>
         public void Update_Maxlines(int maxlines)
         {
@@ -200,8 +200,7 @@ namespace utilities_csharp.LOG
         }
 
         /// <summary>
-        /// Entries queued here keep the default Sent_t value of a new object and print with that
-        /// value's marker.
+        /// Entries queued here print as plain text (Sent_t.LOGTEXT) with the given time stamp.
         /// </summary>
         public void LOG(string text, DateTime timeStamp, Color c)
         {
@@ -209,6 +208,7 @@ namespace utilities_csharp.LOG
             new_queue.color = c;
             new_queue.text = text;
             new_queue.timeStamp = timeStamp;
+            new_queue.sent_received = Sent_t.LOGTEXT;
             log_queue_text.Enqueue(new_queue);
             if (isSleepingLogThread)
             {
@@ -269,6 +269,11 @@ namespace utilities_csharp.LOG
                 rangeOfText3.ApplyPropertyValue(TextElement.ForegroundProperty, newbrush);
 
                 richTextBox.AppendText(Environment.NewLine);
+                // Each entry is one paragraph; the oldest are dropped beyond max_lines.
+                while (richTextBox.Document.Blocks.Count > max_lines)
+                {
+                    richTextBox.Document.Blocks.Remove(richTextBox.Document.Blocks.FirstBlock);
+                }
                 richTextBox.ScrollToEnd();
             });
         }

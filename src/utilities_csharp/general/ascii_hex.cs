@@ -7,8 +7,8 @@ namespace utilities_csharp.general
     class ascii_hex
     {
         /// <summary>
-        /// Modifies the caller's array in place: each byte outside printable ASCII 32..126 becomes
-        /// 0x01. Example: {0x41,0x0A} becomes {0x41,0x01}.
+        /// Modifies the array it is handed, so callers hand it a copy: each byte outside printable
+        /// ASCII 32..126 becomes 0x01. Example: {0x41,0x0A} becomes {0x41,0x01}.
         /// </summary>
         private static byte[] Filter_ascii(byte[] buf)
         {
@@ -40,7 +40,7 @@ namespace utilities_csharp.general
 
         public static string Hex2Ascii_Filtered(byte[] buf)
         {
-            return Encoding.ASCII.GetString(Filter_ascii(buf));
+            return Encoding.ASCII.GetString(Filter_ascii((byte[])buf.Clone()));
         }
 
         public static string Hex2Ascii(byte b)
