@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,14 +47,20 @@ namespace utilities_csharp.Tests
             Assert.True(condition(), "timed out");
         }
 
+        private static Thread RxThread(COMPort_Serial port)
+        {
+            return (Thread)typeof(COMPort_Serial).GetField("uartRxThread", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(port)!;
+        }
+
         [Fact]
         public void Open_write_receive_and_close()
         {
             using var master = OpenPty(out string portName);
             var received = new List<byte>();
+            Func<byte[], bool> receive = bytes => { lock (received) received.AddRange(bytes); return true; };
             var port = new COMPort_Serial();
 
-            Assert.Equal(COMPort_Interface_Errors.OK, port.Open(new COMPort_init_t(), portName, bytes => { lock (received) received.AddRange(bytes); return true; }, 2, out string status));
+            Assert.Equal(COMPort_Interface_Errors.OK, port.Open(new COMPort_init_t(), portName, receive, 2, out string status));
             Assert.Equal(string.Empty, status);
             Assert.True(port.IsOpen());
 
@@ -68,10 +75,16 @@ namespace utilities_csharp.Tests
             Assert.Equal(new byte[] { 0x06, 0x43, 0x15, 0x04 }, received);
             Assert.Equal(COMPort_Interface_Errors.OK, port.TX_Flush());
 
+            // Opening again lets go of the first port's receive thread, and Close ends the
+            // second one while it sleeps.
+            Thread rxThread = RxThread(port);
+            Assert.Equal(COMPort_Interface_Errors.OK, port.Open(new COMPort_init_t(), portName, receive, 2, out status));
+            Assert.True(rxThread.Join(2000), "the first receive thread goes on");
+            rxThread = RxThread(port);
+            WaitFor(() => (rxThread.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0);
             Assert.Equal(COMPort_Interface_Errors.OK, port.Close());
             Assert.False(port.IsOpen());
-            // The receive thread left a read pending; it ends now, and must not take the process with it.
-            Thread.Sleep(500);
+            Assert.True(rxThread.Join(2000), "the receive thread goes on");
             Assert.Equal(COMPort_Interface_Errors.COM_is_Closed, port.WriteBytes(new byte[] { 0x04 }, 1, out sent));
             Assert.Equal(0, sent);
         }

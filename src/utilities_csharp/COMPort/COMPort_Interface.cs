@@ -173,16 +173,16 @@ namespace utilities_csharp.COMPort
                 status = "Flow control not ok";
                 return COMPort_Interface_Errors.Error;
 			}
+			if ((serialport != null) && (serialport.IsOpen))
+            {
+				Close();
+            }
 			serialport = new SerialPort(selectedComPort, baudrate, parity, databit, stopbit);
 			// Bytes with a parity error are delivered unchanged, with no replacement byte.
 			serialport.ParityReplace = 0;
 			serialport.ReadTimeout = 1000;
 			serialport.Handshake = handshake;
 			//
-			if ((serialport != null) && (serialport.IsOpen))
-            {
-				serialport.Close();
-            }
 			try
 			{
 				serialport.Open();
@@ -271,6 +271,9 @@ namespace utilities_csharp.COMPort
 		}
 		private void ReadBytes()
 		{
+				// The receive thread waits until the callback has handed on the bytes, so reads
+				// never overlap and reach the callback in order.
+				var done = new ManualResetEventSlim();
 				Action act = () =>
 				{
 					// A new 1024-byte buffer is used for each read; larger bursts arrive in
@@ -294,9 +297,14 @@ namespace utilities_csharp.COMPort
 						{
                             // ignored: Close ends the pending read, and serialport is then null or closed
                         }
+						finally
+						{
+							done.Set();
+						}
 					}), null);
 				};
 				act();
+				done.Wait();
 		}
 		private int GetBytesToRead()
         {
@@ -328,21 +336,25 @@ namespace utilities_csharp.COMPort
 
 		/// <summary>
 		/// Setting serialport to null makes IsOpen return false, which ends the receive thread's
-		/// loop.
+		/// loop; a receive thread asleep in Wait is woken for it.
 		/// </summary>
 		public COMPort_Interface_Errors Close()
 		{
-			uartRxThread_iswaiting = false;
-			if (uartRxThread != null)
-            {
-				uartRxThread = null;
-			}
 			processRxBytesfunc = null;
 			if (serialport != null)
             {
 				serialport.DataReceived -= Event_DataReceivedHandler_serialport;
 				serialport.Close();
 				serialport = null;
+			}
+			if (uartRxThread_iswaiting && uartRxThread != null)
+			{
+				uartRxThread.Interrupt();
+			}
+			uartRxThread_iswaiting = false;
+			if (uartRxThread != null)
+            {
+				uartRxThread = null;
 			}
 			return COMPort_Interface_Errors.OK;
 		}
@@ -391,11 +403,22 @@ namespace utilities_csharp.COMPort
 			try
 			{
 				uartRxThread_iswaiting = true;
-				Thread.Sleep(Timeout.Infinite);
+				// Bytes that arrived before the flag was set raised no Interrupt, so they are looked
+				// for again before sleeping.
+				if (GetBytesToRead() == 0)
+				{
+					Thread.Sleep(Timeout.Infinite);
+				}
+				uartRxThread_iswaiting = false;
 			}
 			catch (ThreadInterruptedException)
 			{
-				uartRxThread_iswaiting = false;
+				// A thread that Close has let go of leaves the flag alone: it may already be the
+				// flag of the thread that a later Open started.
+				if (uartRxThread == Thread.CurrentThread)
+				{
+					uartRxThread_iswaiting = false;
+				}
                 if (wait_after_sleep_ms!=0)
                 {
                     Thread.Sleep(wait_after_sleep_ms);
@@ -413,7 +436,9 @@ namespace utilities_csharp.COMPort
 		    //Process the Rx data here
 		    while (true)
 		    {
-			    if (!IsOpen())
+			    // A thread that Close or a later Open has let go of ends too, even when the next
+			    // port is already open.
+			    if (!IsOpen() || (uartRxThread != Thread.CurrentThread))
 			    {
 				    break;
 			    }
@@ -424,6 +449,9 @@ namespace utilities_csharp.COMPort
 				    if (GetBytesToRead() == 0)
 				    {
 					    Wait();
+					    // Woken by Close, or by bytes that an earlier read already took, the
+					    // thread looks at the port again before reading.
+					    continue;
 				    }
 				    ReadBytes();
 			    }

@@ -135,9 +135,14 @@ namespace utilities_csharp.LOG
                     else
                     {
                         // The flag is set before sleeping so that LOG knows an Interrupt is needed
-                        // to wake this thread.
+                        // to wake this thread; an entry queued before it was set raised no
+                        // Interrupt, so the queue is looked at again first.
                         isSleepingLogThread = true;
-                        Thread.Sleep(Timeout.Infinite);
+                        if (log_queue_text.IsEmpty)
+                        {
+                            Thread.Sleep(Timeout.Infinite);
+                        }
+                        isSleepingLogThread = false;
                     }
                 }
                 catch (ThreadInterruptedException)
