@@ -384,12 +384,12 @@ namespace Daphnis_I_Updater
 
                             Array.Fill(chunk.payload, (byte)0);
 
-                            byte[] sizebytes = Encoding.ASCII.GetBytes(Path.GetFileName(firmwarepath)); //payload[0:len_of_filename] = filename
-                            sizebytes.CopyTo(chunk.payload, 0);
+                            byte[] filenamebytes = Encoding.ASCII.GetBytes(Path.GetFileName(firmwarepath)); //payload[0:len_of_filename] = filename
+                            filenamebytes.CopyTo(chunk.payload, 0);
                             // The gap of one byte after the name stays 0 from the Fill, so the
                             // name is NUL-terminated. Example: "a.sfb" of size 2500 gives
                             // "a.sfb\0" then "2500".
-                            Encoding.ASCII.GetBytes(firmware.Length.ToString()).CopyTo(chunk.payload, sizebytes.Length + 1); //payload[len_of_filename+1:len_of_filename+1+len_of_file_size] = file_size
+                            Encoding.ASCII.GetBytes(firmware.Length.ToString()).CopyTo(chunk.payload, filenamebytes.Length + 1); //payload[len_of_filename+1:len_of_filename+1+len_of_file_size] = file_size
 
                             chunk.crc = Crc16Ccitt(chunk.payload);
 
@@ -494,9 +494,7 @@ namespace Daphnis_I_Updater
         /// </summary>
         private void sendchunk()
         {
-            byte[] tosend;
-
-            tosend = new byte[1029];
+            byte[] tosend = new byte[1029];
             tosend[0] = chunk.start;
             tosend[1] = chunk.block;
             tosend[2] = chunk.block_neg;
@@ -520,7 +518,7 @@ namespace Daphnis_I_Updater
         {
             UInt16[] workertable = new UInt16[256];
             UInt16 workerdata, workertemp;
-            UInt16 reservez = 0;
+            UInt16 crc = 0;
 
             for (int i = 0; i < workertable.Length; i++)
             {
@@ -542,13 +540,13 @@ namespace Daphnis_I_Updater
                 workertable[i] = workerdata;
             }
 
-            for (int outer = 0; outer < bytes.Length - 0; outer++)
+            for (int outer = 0; outer < bytes.Length; outer++)
             {
                 // The table index takes the high CRC byte XORed with the next data byte.
-                reservez = (UInt16)((((reservez) << 8) ^ workertable[((reservez >> 8) ^ (0x00FF & (bytes[outer])))]));
+                crc = (UInt16)((((crc) << 8) ^ workertable[((crc >> 8) ^ (0x00FF & (bytes[outer])))]));
             }
 
-            return reservez;
+            return crc;
         }
 
         private void StartUpdateButtonCheck()
