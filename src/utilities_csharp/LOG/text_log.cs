@@ -33,7 +33,7 @@ namespace utilities_csharp.LOG
     /// </summary>
     public class text_log_t
     {
-        delegate void delprinttext(log_queue_text_t type);
+        delegate void delprinttext(log_queue_text_t entry);
 
         private delegate void delvoid();
         private Color DEFAULT_COLOR = System.Drawing.Color.Black;
@@ -72,7 +72,7 @@ namespace utilities_csharp.LOG
             {
                 // A non-empty selection wins over the whole log; with nothing selected the full
                 // text is used.
-                string seltext = ((TextRange)richTextBox.Selection).Text;
+                string seltext = richTextBox.Selection.Text;
                 if (seltext != String.Empty)
                 {
                     fulltext = seltext;
@@ -86,7 +86,7 @@ namespace utilities_csharp.LOG
             string fulltext = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd).Text;
             if (!String.IsNullOrWhiteSpace(fulltext))
             {
-                string seltext = ((TextRange)richTextBox.Selection).Text;
+                string seltext = richTextBox.Selection.Text;
                 if (seltext != String.Empty)
                 {
                     fulltext = seltext;
@@ -128,9 +128,9 @@ namespace utilities_csharp.LOG
             {
                 try
                 {
-                    if (log_queue_text.TryDequeue(out log_queue_text_t type))
+                    if (log_queue_text.TryDequeue(out log_queue_text_t entry))
                     {
-                        printText(type);
+                        printText(entry);
                     }
                     else
                     {
@@ -222,7 +222,7 @@ namespace utilities_csharp.LOG
             }
         }
 
-        private void printText(log_queue_text_t type)
+        private void printText(log_queue_text_t entry)
         {
             // Invoke blocks the log thread until the UI thread has appended the line, which keeps
             // the lines in queue order.
@@ -230,11 +230,11 @@ namespace utilities_csharp.LOG
             {
                 string timeText = string.Empty;
                 System.Windows.Media.SolidColorBrush brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(DEFAULT_COLOR.A, DEFAULT_COLOR.R, DEFAULT_COLOR.G, DEFAULT_COLOR.B));
-                System.Windows.Media.SolidColorBrush newbrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(type.color.A, type.color.R, type.color.G, type.color.B));
+                System.Windows.Media.SolidColorBrush newbrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(entry.color.A, entry.color.R, entry.color.G, entry.color.B));
 
-                if (type.timeStamp != DateTime.MinValue)
+                if (entry.timeStamp != DateTime.MinValue)
                 {
-                    timeText += type.timeStamp.ToString(FORMAT_TIME);
+                    timeText += entry.timeStamp.ToString(FORMAT_TIME);
                 }
                 else
                 {
@@ -247,7 +247,7 @@ namespace utilities_csharp.LOG
 
                 timeText = string.Empty;
                 TextRange rangeOfText2 = new TextRange(richTextBox.Document.ContentEnd, richTextBox.Document.ContentEnd);
-                switch (type.sent_received)
+                switch (entry.sent_received)
                 {
                     case Sent_t.TRANSMITTED:
                         timeText += " => ";
@@ -269,7 +269,7 @@ namespace utilities_csharp.LOG
                 }
                 // CR and LF are removed so that each entry takes exactly one line; the line break
                 // is appended below.
-                string incomingmessage = type.text.Replace("\r", "").Replace("\n", "");
+                string incomingmessage = entry.text.Replace("\r", "").Replace("\n", "");
                 TextRange rangeOfText3 = new TextRange(richTextBox.Document.ContentEnd, richTextBox.Document.ContentEnd) { Text = incomingmessage };
                 rangeOfText3.ApplyPropertyValue(TextElement.ForegroundProperty, newbrush);
 
