@@ -65,9 +65,7 @@ namespace utilities_csharp.general
 
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    string hs = string.Empty;
-
-                    hs = hexString.Substring(i, 2);
+                    string hs = hexString.Substring(i, 2);
                     uint decval = Convert.ToUInt32(hs, 16);
                     char character = Convert.ToChar(decval);
                     ascii += character;
