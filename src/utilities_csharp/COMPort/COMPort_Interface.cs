@@ -243,23 +243,19 @@ namespace utilities_csharp.COMPort
 			}
 			try
 			{
-				Action act = () =>
+				// Returns as soon as the write has started; sent reports length even though
+				// the bytes may not have gone out yet.
+				serialport.BaseStream.BeginWrite(toSend, 0, length, new AsyncCallback(ar =>
 				{
-					// Returns as soon as the write has started; sent reports length even though
-					// the bytes may not have gone out yet.
-					serialport.BaseStream.BeginWrite(toSend, 0, length, new AsyncCallback(ar =>
+					try
 					{
-						try
-						{
-							serialport.BaseStream.EndWrite(ar);
-						}
-						catch (Exception)
-						{
-                            // ignored
-                        }
-					}), null);
-				};
-                act();
+						serialport.BaseStream.EndWrite(ar);
+					}
+					catch (Exception)
+					{
+                        // ignored
+                    }
+				}), null);
 				sent = length;
 				return COMPort_Interface_Errors.OK;
 			}
@@ -271,40 +267,36 @@ namespace utilities_csharp.COMPort
 		}
 		private void ReadBytes()
 		{
-				// The receive thread waits until the callback has handed on the bytes, so reads
-				// never overlap and reach the callback in order.
-				var done = new ManualResetEventSlim();
-				Action act = () =>
+			// The receive thread waits until the callback has handed on the bytes, so reads
+			// never overlap and reach the callback in order.
+			var done = new ManualResetEventSlim();
+			// A new 1024-byte buffer is used for each read; larger bursts arrive in
+			// several callbacks.
+			var buffer = new byte[1024];
+			serialport.BaseStream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ar =>
+			{
+				try
 				{
-					// A new 1024-byte buffer is used for each read; larger bursts arrive in
-					// several callbacks.
-					var buffer = new byte[1024];
-					serialport.BaseStream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ar =>
+					// After EndRead, only the filled bytes are copied, so the callback
+					// receives an array of exactly the bytes read.
+					int numberOfBytes = serialport.BaseStream.EndRead(ar);
+					if (numberOfBytes > 0)
 					{
-						try
-						{
-							// After EndRead, only the filled bytes are copied, so the callback
-							// receives an array of exactly the bytes read.
-							int numberOfBytes = serialport.BaseStream.EndRead(ar);
-							if (numberOfBytes > 0)
-							{
-								var dataRead = new byte[numberOfBytes];
-								Buffer.BlockCopy(buffer, 0, dataRead, 0, numberOfBytes);
-								processRxBytesfunc(dataRead);
-							}
-						}
-						catch (Exception)
-						{
-                            // ignored: Close ends the pending read, and serialport is then null or closed
-                        }
-						finally
-						{
-							done.Set();
-						}
-					}), null);
-				};
-				act();
-				done.Wait();
+						var dataRead = new byte[numberOfBytes];
+						Buffer.BlockCopy(buffer, 0, dataRead, 0, numberOfBytes);
+						processRxBytesfunc(dataRead);
+					}
+				}
+				catch (Exception)
+				{
+                    // ignored: Close ends the pending read, and serialport is then null or closed
+                }
+				finally
+				{
+					done.Set();
+				}
+			}), null);
+			done.Wait();
 		}
 		private int GetBytesToRead()
         {
